@@ -9,7 +9,7 @@ namespace Install_docuPrinter.Tests
 {
     // Each test starts the built installer as the README does, in a fresh copy of the build output,
     // and reads what the run left. They share the data folder, so they run one after another.
-    public class InstallerTests
+    public class InstallerTests : IDisposable
     {
         private const string CriticalBox = "Critical Error. Unable to continue";
         private const string PdfBox = "Skyline Cloud Printer";
@@ -28,6 +28,8 @@ namespace Install_docuPrinter.Tests
                 File.Copy(file, Path.Combine(_dir, Path.GetFileName(file)));
             }
         }
+
+        public void Dispose() => Directory.Delete(_dir, true);
 
         private string Read(string file) => File.Exists(Path.Combine(_dir, file)) ? File.ReadAllText(Path.Combine(_dir, file)) : string.Empty;
 
