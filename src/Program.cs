@@ -418,30 +418,30 @@ namespace Install_docuPrinter
 
             try
             {
-                Type clsid = Type.GetTypeFromCLSID(new Guid("{3BED362E-698D-4A20-8909-E18255484DA7}"));
-                Neevia.SDK numInstance = (SDK)Activator.CreateInstance(clsid);
-                numInstance.DocumentOutputFormat = "PDF";
+                Type sdkType = Type.GetTypeFromCLSID(new Guid("{3BED362E-698D-4A20-8909-E18255484DA7}"));
+                Neevia.SDK sdk = (SDK)Activator.CreateInstance(sdkType);
+                sdk.DocumentOutputFormat = "PDF";
                 DebugLog("   OutputFormat = PDF");
-                numInstance.DocumentOutputName = "%title%";
+                sdk.DocumentOutputName = "%title%";
                 DebugLog("   DocumentOutputName =  % title %");
 
-                numInstance.PDFAutoRotatePage = "PageByPage";
+                sdk.PDFAutoRotatePage = "PageByPage";
                 DebugLog("   AutoRotatePage = PageByPage");
                 
-                numInstance.PDFEmbedAllFonts = true;
+                sdk.PDFEmbedAllFonts = true;
                 DebugLog("   EmbedAllFonts = true");
                 
-                numInstance.HideSaveAsWindow = true;
+                sdk.HideSaveAsWindow = true;
                 DebugLog("   HideSaveAsWindow = true");
                 
-                numInstance.DefaultAction = 1;
+                sdk.DefaultAction = 1;
                 DebugLog("   DefaultAction = 1 (hide dialog and replace existing file)");
                 
-                numInstance.HideConvertingWindow = false;
+                sdk.HideConvertingWindow = false;
                 DebugLog("   HideConvertingWindow = false");
                 
                 // Called after every property above is set.
-                numInstance.ApplySettings();
+                sdk.ApplySettings();
                 DebugLog("All settings applied");
             }
             catch (Exception ex)
