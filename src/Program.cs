@@ -341,13 +341,12 @@ namespace Install_docuPrinter
         {
             if (_logDir == String.Empty || !Directory.Exists(_logDir)) return;
             
-            var now = DateTime.Now;
             // "F" is the full date and long time pattern of the current culture.
-            string logFile = now.ToString("F");
+            string timestamp = DateTime.Now.ToString("F");
 
             try
             {
-                File.AppendAllText(Path.Combine(_logDir, "Debug.txt"), logFile + @":" + "\t" + info + Environment.NewLine);
+                File.AppendAllText(Path.Combine(_logDir, "Debug.txt"), timestamp + @":" + "\t" + info + Environment.NewLine);
             }
             catch (Exception)
             {
@@ -364,14 +363,13 @@ namespace Install_docuPrinter
         {
             if (_logDir == String.Empty || !Directory.Exists(_logDir)) return;
             
-            var now = DateTime.Now;
-            string logFile = now.ToString("F");
+            string timestamp = DateTime.Now.ToString("F");
 
             try
             {
             
-                File.AppendAllText(Path.Combine(_logDir, "Error.txt"), logFile + ":\t" + error + Environment.NewLine);
-                File.AppendAllText(Path.Combine(_logDir, "Error.txt"), logFile + ":\t" + "Error source: " + e.Source + Environment.NewLine);
+                File.AppendAllText(Path.Combine(_logDir, "Error.txt"), timestamp + ":\t" + error + Environment.NewLine);
+                File.AppendAllText(Path.Combine(_logDir, "Error.txt"), timestamp + ":\t" + "Error source: " + e.Source + Environment.NewLine);
                 File.AppendAllText(Path.Combine(_logDir, "Error.txt"), e.Message + Environment.NewLine);
                 File.AppendAllText(Path.Combine(_logDir, "Error.txt"), Environment.NewLine);
             }
@@ -384,13 +382,12 @@ namespace Install_docuPrinter
         {
             if (_logDir == String.Empty || !Directory.Exists(_logDir)) return;
            
-            var now = DateTime.Now;
-            string logFile = now.ToString("F");
+            string timestamp = DateTime.Now.ToString("F");
 
             try
             {
                 
-                File.AppendAllText(Path.Combine(_logDir, "Error.txt"), logFile + ":\t" + error + Environment.NewLine);
+                File.AppendAllText(Path.Combine(_logDir, "Error.txt"), timestamp + ":\t" + error + Environment.NewLine);
                 File.AppendAllText(Path.Combine(_logDir, "Error.txt"), Environment.NewLine);
             }
             catch (Exception)
