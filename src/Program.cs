@@ -275,8 +275,7 @@ namespace Install_docuPrinter
                 DebugLog("docuPrinter driver installed");
             }
 
-            string docuPrinterSDKDLL = string.Empty;
-            docuPrinterSDKDLL = Path.Combine(installDir, "docuPrinter.dll");
+            string docuPrinterSDKDLL = Path.Combine(installDir, "docuPrinter.dll");
             if (string.IsNullOrEmpty(docuPrinterSDKDLL) || !File.Exists(docuPrinterSDKDLL))
             {
                 ShowErrorMessage("File docuPrinter SDK was not found. The installation cannot continue");
